@@ -1,0 +1,13 @@
+namespace GpoLedger.Core.Model;
+
+/// <summary>
+/// One Group Policy Object.
+/// Id is the GPO's GUID. CreatedUtc/ModifiedUtc are UTC; null = not reported.
+/// </summary>
+public sealed record GpoInfo(
+    Guid Id,
+    string Name,
+    string Domain,
+    DateTime? CreatedUtc,
+    DateTime? ModifiedUtc,
+    string Status);
