@@ -1,7 +1,7 @@
 namespace GpoLedger.Core.Model;
 
 public sealed record CaptureOutcome(
-    Guid GpoId, string GpoName, CaptureKind Kind, string VersionId, string? Error = null)
+    Guid GpoId, string GpoName, CaptureKind Kind, string? VersionId, string? Error = null)
 {
     /// <summary>
     /// Not a constructor parameter, so it stays false unless set with an initializer.

@@ -11,3 +11,16 @@ public sealed record GpoInfo(
     DateTime? CreatedUtc,
     DateTime? ModifiedUtc,
     string Status);
+
+/// <summary>What one capture pass decided about one GPO.</summary>
+public enum CaptureKind
+{
+    Unchanged,
+    New,
+    Changed,
+    Deleted,
+    /// <summary>
+    /// Failed is the only kind that carries no version id.
+    /// </summary>
+    Failed,
+}

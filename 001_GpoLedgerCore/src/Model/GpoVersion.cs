@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace GpoLedger.Core.Model;
 
 /// <summary>
@@ -43,6 +45,7 @@ public sealed class VersionMeta
     /// Rollback and test copies require this. It is false for deleted markers and for any version
     /// without a backup id.
     /// </summary>
+    [JsonIgnore]
     public bool HasBackup => !Deleted && BackupId != null;
     /// <summary>Who changed the policy in AD, filled in when the change is noticed.</summary>
     public string ChangedBy { get; set; } = "";

@@ -244,7 +244,7 @@ public sealed class PowerShellGpoSource : IGpoSource
         {
             // Only the Error stream strings are kept. _x000D__x000A_ is how CLIXML escapes a line
             // break inside one.
-            var parts = Regex.Matches(text, @"<S S=""Error"">(.*?)</S>", RegexOptions.Singleline)
+            var parts = Regex.Matches(text, @"<S S=""Error"">(.*?)</S>", RegexOptions.Singleline).Cast<Match>()
                              .Select(m => System.Net.WebUtility.HtmlDecode(m.Groups[1].Value).Replace("_x000D__x000A_", " ").Trim());
             text = string.Join(" ", parts);
         }
@@ -256,7 +256,7 @@ public sealed class PowerShellGpoSource : IGpoSource
         // at > 0 keeps the text intact when it starts with the marker.
         if (at > 0) text = text[..at];
         // Skip lines that only give a script position and keep the first one with the message.
-        var meaningful = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var meaningful = text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)
                              .FirstOrDefault(l => !l.StartsWith("At ", StringComparison.Ordinal)) ?? text;
         // Capped at 400 characters for display.
         return meaningful.Length > 400 ? meaningful[..400] : meaningful;

@@ -165,7 +165,7 @@ GpoLedger command line   (every command accepts --domain <dns name> and --server
         TextWriter output, TextWriter error, CancellationToken ct)
     {
         // Only the presence of --full matters; its stored value is ignored.
-        var s = await app.Engine.CaptureAsync(d, o.ContainsKey("full"), ct: ct);
+        var s = await app.Engine.CaptureAsync(d, o.ContainsKey("full"), null, ct);
         if (s.ListError != null)
         {
             // An enum failure or bad credentials must not look like "nothing changed" to a script.
@@ -173,8 +173,8 @@ GpoLedger command line   (every command accepts --domain <dns name> and --server
             return 2;
         }
         // One count per CaptureKind, in a fixed order so a script can parse the line.
-        output.WriteLine($"{s.Count(CaptureKind.Created)} new, {s.Count(CaptureKind.Changed)} changed, {s.Count(CaptureKind.Deleted)} deleted, {s.Count(CaptureKind.Unchanged)} unchanged, {s.Count(CaptureKind.Error)} failed.");
-        foreach (var f in s.Outcomes.Where(x => x.Kind == CaptureKind.Error))
+        output.WriteLine($"{s.Count(CaptureKind.New)} new, {s.Count(CaptureKind.Changed)} changed, {s.Count(CaptureKind.Deleted)} deleted, {s.Count(CaptureKind.Unchanged)} unchanged, {s.Count(CaptureKind.Failed)} failed.");
+        foreach (var f in s.Outcomes.Where(x => x.Kind == CaptureKind.Failed))
             error.WriteLine($"  could not read '{f.GpoName}': {f.Error}");
         foreach (var u in s.Unreviewed)
             output.WriteLine($"  NOT APPROVED: {u.GpoName} ({u.Kind}, version {u.VersionId})");
