@@ -8,6 +8,8 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         // With DpiUnaware, Windows stretches the window bitmap on high-DPI screens rather than the
         // app rescaling itself.
+#if NET
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.DpiUnaware);
+#endif
     }
 }

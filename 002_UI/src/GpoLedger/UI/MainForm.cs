@@ -715,7 +715,7 @@ internal sealed class MainForm : Form
                     alerts.Add($"{summary.Damaged.Count} saved version file(s) of {domain.DisplayName} are damaged and were skipped (see the log)");
                 }
                 SetStatus($"{domain.DisplayName}: {summary.Count(CaptureKind.New)} new, {summary.Count(CaptureKind.Changed)} changed, " +
-                          $"{summary.Count(CaptureKind.Deleted)} deleted, {summary.Count(CaptureKind.Unreadable)} could not be read." +
+                          $"{summary.Count(CaptureKind.Deleted)} deleted, {summary.Count(CaptureKind.Failed)} could not be read." +
                           (summary.Aborted is null ? "" : " " + summary.Aborted) +
                           (summary.Damaged.Count > 0 ? $" WARNING: {summary.Damaged.Count} damaged ledger file(s) skipped." : ""));
             }
@@ -762,7 +762,7 @@ internal sealed class MainForm : Form
         }
         try
         {
-            var list = await Task.Run(() => _app.Source.ListAsync(domain.Domain, domain.Server));
+            var list = await Task.Run(() => _app.Source.ListAsync(domain.Domain, domain.Server, CancellationToken.None));
             _live = list.ToList();
         }
         catch (GpoSourceException)
@@ -1288,7 +1288,7 @@ internal sealed class MainForm : Form
             }
             text.LinkClicked += (_, e) => OpenUrl(e.Link?.LinkData as string);
             row.Controls.Add(text);
-            if (n.Kind == UpdateNoticeKind.Update)
+            if (n.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (n.ReleaseNotesUrl is not null)
                 {
