@@ -67,7 +67,8 @@ public static class LicensingUI
 
         private void Progress(string text)
         {
-            if (IsHandleCreated) BeginInvoke(new Action(() => _message.Text = text));
+            if (!InvokeRequired) _message.Text = text;
+            else if (IsHandleCreated) BeginInvoke(new Action(() => _message.Text = text));
         }
 
         private static FlowLayoutPanel Row(string label, TextBox box, Button? button)
