@@ -70,9 +70,7 @@ public class CliTests
     public async Task History_is_newest_first_and_names_a_damaged_version()
     {
         using var t = new TestDomain();
-        await t.Cli("capture");
-        t.Edit(TestDomain.Baseline, "<q2:Value>3</q2:Value>", "<q2:Value>4</q2:Value>");
-        await t.Cli("capture");
+        await t.CaptureAChange();
         var lines = (await t.Cli("history", "--gpo", "Workstation Baseline")).Out.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(2, lines.Length);
         Assert.Contains("Changed", lines[0]);
@@ -96,9 +94,7 @@ public class CliTests
     public async Task Diff_compares_the_last_two_chosen_versions_or_the_policy_now()
     {
         using var t = new TestDomain();
-        await t.Cli("capture");
-        t.Edit(TestDomain.Baseline, "<q2:Value>3</q2:Value>", "<q2:Value>4</q2:Value>");
-        await t.Cli("capture");
+        await t.CaptureAChange();
         var ids = await t.VersionIds("Workstation Baseline");
 
         var last = await t.Cli("diff", "--gpo", "Workstation Baseline");
@@ -119,9 +115,7 @@ public class CliTests
     public async Task Approve_and_report_record_who_approved_what()
     {
         using var t = new TestDomain();
-        await t.Cli("capture");
-        t.Edit(TestDomain.Baseline, "<q2:Value>3</q2:Value>", "<q2:Value>4</q2:Value>");
-        await t.Cli("capture");
+        await t.CaptureAChange();
         var id = (await t.VersionIds("Workstation Baseline"))[0];
         var missing = await t.Cli("approve", "--gpo", "Workstation Baseline", "--version", "20000101000000000");
         Assert.Equal(2, missing.Code);
@@ -144,9 +138,7 @@ public class CliTests
     public async Task Rollback_plan_test_copy_and_rollback()
     {
         using var t = new TestDomain();
-        await t.Cli("capture");
-        t.Edit(TestDomain.Baseline, "<q2:Value>3</q2:Value>", "<q2:Value>4</q2:Value>");
-        await t.Cli("capture");
+        await t.CaptureAChange();
         var first = (await t.VersionIds("Workstation Baseline"))[1];
         t.Edit(TestDomain.Baseline, "<q2:Value>4</q2:Value>", "<q2:Value>5</q2:Value>");
         var changed = File.ReadAllText(t.Report(TestDomain.Baseline));

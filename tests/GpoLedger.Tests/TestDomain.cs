@@ -44,6 +44,14 @@ public sealed class TestDomain : IDisposable
         File.SetLastWriteTimeUtc(Report(gpoId), DateTime.UtcNow.AddSeconds(1));
     }
 
+    /// <summary>A first capture, then Workstation Baseline's scheduled install time goes from 3 to 4 and is captured.</summary>
+    public async Task CaptureAChange()
+    {
+        await Cli("capture");
+        Edit(Baseline, "<q2:Value>3</q2:Value>", "<q2:Value>4</q2:Value>");
+        await Cli("capture");
+    }
+
     public async Task<(int Code, string Out, string Err)> Cli(params string[] args)
     {
         var output = new StringWriter();
