@@ -130,10 +130,11 @@ public sealed class LedgerStore
             ? Directory.GetDirectories(gpoDir).OrderBy(d => Path.GetFileName(d), StringComparer.Ordinal)
             : Enumerable.Empty<string>();
 
-    private IEnumerable<string> GpoDirs(string? domain) =>
+    /// <summary>The policies the domain folder holds: its subfolders named by a GPO id.</summary>
+    private IEnumerable<Guid> GpoIds(string? domain) =>
         Directory.Exists(DomainDir(domain))
-            ? Directory.GetDirectories(DomainDir(domain)).Where(d => Guid.TryParse(Path.GetFileName(d), out _))
-            : Enumerable.Empty<string>();
+            ? Directory.GetDirectories(DomainDir(domain)).Select(d => Guid.TryParse(Path.GetFileName(d), out var id) ? id : Guid.Empty).Where(id => id != Guid.Empty)
+            : Enumerable.Empty<Guid>();
 
     /// <summary>Oldest first.</summary>
     public List<VersionMeta> Versions(string? domain, Guid gpoId) =>
@@ -143,17 +144,17 @@ public sealed class LedgerStore
         VersionDirs(GpoDir(domain, gpoId)).Reverse().Select(d => ReadMeta(d, out _)).FirstOrDefault(v => v is not null);
 
     public List<VersionMeta> LatestPerGpo(string? domain) =>
-        GpoDirs(domain).Select(d => Latest(domain, Guid.Parse(Path.GetFileName(d)))).OfType<VersionMeta>().ToList();
+        GpoIds(domain).Select(id => Latest(domain, id)).OfType<VersionMeta>().ToList();
 
     public int VersionCount(string? domain, Guid gpoId) => Versions(domain, gpoId).Count;
 
     /// <summary>The versions of every policy captured since <paramref name="sinceUtc"/>, oldest first.</summary>
     public List<VersionMeta> Recent(string? domain, DateTime sinceUtc) =>
-        GpoDirs(domain).SelectMany(d => Versions(domain, Guid.Parse(Path.GetFileName(d))))
+        GpoIds(domain).SelectMany(id => Versions(domain, id))
             .Where(v => v.CapturedUtc >= sinceUtc).OrderBy(v => v.CapturedUtc).ToList();
 
     public List<string> DamagedVersions(string? domain) =>
-        GpoDirs(domain).SelectMany(d => DamagedVersions(domain, Guid.Parse(Path.GetFileName(d)))).ToList();
+        GpoIds(domain).SelectMany(id => DamagedVersions(domain, id)).ToList();
 
     public List<string> DamagedVersions(string? domain, Guid gpoId) =>
         VersionDirs(GpoDir(domain, gpoId)).Where(d => ReadMeta(d, out var damaged) is null && damaged).ToList();
