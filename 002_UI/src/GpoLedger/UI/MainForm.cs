@@ -409,6 +409,7 @@ internal sealed class MainForm : Form
     private void FillDomainPick()
     {
         var current = CurrentDomain?.Id;
+        var (live, liveDomain) = (_live, CurrentDomain?.Domain);
         _domainPick.Items.Clear();
         foreach (var domain in _settings.Domains)
         {
@@ -425,6 +426,12 @@ internal sealed class MainForm : Form
         // selected.
         _domainPick.SelectedItem = _domainPick.Items.Cast<DomainItem>().FirstOrDefault(i => i.Domain.Id == current)
             ?? _domainPick.Items[0];
+        // Selecting the same domain again raises SelectedIndexChanged, which drops the live list.
+        // That list still belongs to this domain, so it is put back, unless its DNS name changed.
+        if (CurrentDomain?.Id == current && CurrentDomain?.Domain == liveDomain)
+        {
+            _live = live;
+        }
     }
 
     // -------------------------------------------------------------- policies
