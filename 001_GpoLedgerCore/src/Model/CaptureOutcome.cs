@@ -29,5 +29,5 @@ public sealed class CaptureSummary
     public string? ListError { get; set; }
     /// <summary>Set when the collection was aborted partway.</summary>
     public string? Aborted { get; set; }
-    public bool NeedsAttention => Unreviewed.Count > 0 || Damaged.Count > 0 || Aborted is not null;
+    public bool NeedsAttention => ListError is not null || Unreviewed.Count > 0 || Damaged.Count > 0 || Aborted is not null;
 }

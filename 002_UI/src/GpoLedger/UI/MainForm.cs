@@ -930,7 +930,9 @@ internal sealed class MainForm : Form
         {
             var xml = await Task.Run(() => _app.Source.GetReportXmlAsync(domain.Domain, domain.Server, v.GpoId, _cts!.Token));
             var changes = ReportFlattener.DiffReports(_app.Store.ReadReport(v), xml);
-            ShowChanges(v, _shownVersions[^1], changes, "from this version to the policy now");
+            // The "to" side is the policy as it is now, not a saved version, so the saved page says so.
+            var now = new VersionMeta { VersionId = "now", GpoId = v.GpoId, GpoName = _shownVersions[^1].GpoName, Domain = v.Domain, CapturedUtc = DateTime.UtcNow, Status = "Live, not saved" };
+            ShowChanges(v, now, changes, "from this version to the policy now");
         }
         catch (Exception ex) when (ex is GpoSourceException or InvalidDataException)
         {
@@ -1317,6 +1319,7 @@ internal sealed class MainForm : Form
                         if (ok)
                         {
                             row.Dispose();
+                            _updates.Visible = _updates.Controls.Count > 0;
                         }
                         else
                         {
