@@ -3,7 +3,7 @@
 # 127.0.0.1, answers every update check with the version it is started with, and takes "add to
 # Ratchet" requests, printing each one. Point GpoLedger at it with GPOLEDGER_RATCHET_URL:
 #   python3 stubs/ratchet/ratchet.py 9.9.0 8765
-#   GPOLEDGER_RATCHET_URL=http://127.0.0.1:8765 mono ../002_UI/bin/Debug/net48/GpoLedger.exe
+#   GPOLEDGER_RATCHET_URL=http://127.0.0.1:8765 mono ../GpoLedger.UI/bin/Debug/net48/GpoLedger.exe
 import json, sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import urlparse
