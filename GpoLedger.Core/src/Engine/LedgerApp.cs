@@ -56,5 +56,5 @@ public sealed class LedgerApp
 
     /// <summary>The latest version of each GPO in <paramref name="domain"/> whose status is still unreviewed. Read-only.</summary>
     public List<VersionMeta> UnreviewedNow(string domain)
-        => Store.LatestPerGpo(domain).Where(v => v.Status == "Unreviewed").ToList();
+        => Store.LatestPerGpo(domain).Where(v => v.Status == VersionStatus.Unreviewed).ToList();
 }

@@ -111,7 +111,7 @@ public sealed class RollbackService
             if (plan.Live is not null)
             {
                 // The state we are about to overwrite is a version of its own, so it stays readable in the history.
-                var before = await _engine.CaptureOneAsync(plan.Domain, plan.Live, "Before rollback", user, "Taken before the rollback to " + target.VersionId, ct).ConfigureAwait(false);
+                var before = await _engine.CaptureOneAsync(plan.Domain, plan.Live, VersionReason.BeforeRollback, user, "Taken before the rollback to " + target.VersionId, ct).ConfigureAwait(false);
                 if (before.Kind == CaptureKind.Failed)
                     return new RollbackResult(false, "The current state could not be saved first, so nothing was changed: " + before.Error);
                 beforeId = before.VersionId;
@@ -147,7 +147,7 @@ public sealed class RollbackService
         {
             // This compares against the latest version, which is the one just saved. If the
             // restore changed nothing, the result is Unchanged and afterId equals beforeId.
-            var result = await _engine.CaptureOneAsync(plan.Domain, after, "Rollback", user, "Rolled back to " + target.VersionId, ct).ConfigureAwait(false);
+            var result = await _engine.CaptureOneAsync(plan.Domain, after, VersionReason.Rollback, user, "Rolled back to " + target.VersionId, ct).ConfigureAwait(false);
             afterId = result.VersionId;
             var saved = result.VersionId is null ? null : _store.Read(plan.Domain.Domain, target.GpoId, result.VersionId);
             if (result.Kind == CaptureKind.Failed)

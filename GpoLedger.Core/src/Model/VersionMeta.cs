@@ -29,7 +29,7 @@ public sealed class VersionMeta
     /// <summary>Why this version exists: First capture / Changed / Deleted in the domain / Rollback. Always filled in.</summary>
     public string Reason { get; set; } = "";
     /// <summary>Unreviewed / Approved.</summary>
-    public string Status { get; set; } = "Unreviewed";
+    public string Status { get; set; } = VersionStatus.Unreviewed;
     /// <summary>
     /// Empty until approved. A first capture gets "GpoLedger (first capture)", and a rollback
     /// capture gets the user.

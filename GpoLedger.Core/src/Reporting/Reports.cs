@@ -91,9 +91,9 @@ public static class Reports
 
         // The initial snapshot is not a change. The match is an exact, case-sensitive comparison
         // with the Reason text.
-        var changed = versions.Where(v => v.Reason != "First capture").ToList();
+        var changed = versions.Where(v => v.Reason != VersionReason.First).ToList();
         // Only Status "Unreviewed" counts as not yet approved.
-        sb.Append($"<h2>{changed.Count} change{(changed.Count == 1 ? "" : "s")}; {changed.Count(v => v.Status == "Unreviewed")} not yet approved</h2>");
+        sb.Append($"<h2>{changed.Count} change{(changed.Count == 1 ? "" : "s")}; {changed.Count(v => v.Status == VersionStatus.Unreviewed)} not yet approved</h2>");
         sb.Append("<table><tr><th>When</th><th>Policy</th><th>What</th><th>Changed by</th><th>Status</th><th>Note</th></tr>");
         foreach (var v in changed)
             sb.Append($"<tr><td>{v.CapturedUtc.ToLocalTime():g}</td><td>{E(v.GpoName)}</td><td>{E(v.Reason)}</td><td>{E(v.ChangedBy.Length > 0 ? v.ChangedBy : "unknown")}</td>" +

@@ -322,8 +322,7 @@ internal sealed class MainForm : Form
                 "one back after a preview. It reads policies with the Group Policy PowerShell " +
                 "cmdlets (Get-GPO, Get-GPOReport, Backup-GPO) and writes to the domain only " +
                 "when you press a restore button (Restore-GPO, Import-GPO).\r\n\r\n" +
-                "This report lists what the domain reported at the time shown; it is not a " +
-                "security audit of the settings themselves.\r\n\r\n" +
+                Reports.Disclaimer + "\r\n\r\n" +
                 "What GpoLedger sends off this computer: to the SOLMEVIO licensing server, when you start a trial, activate a key, " +
                 "or about every 12 hours to confirm the license is still valid: the license key, your email address (trial and activation), " +
                 "a hashed machine id, the product name and version. When GpoLedger itself fails, the error (its message and where in the " +
@@ -333,7 +332,7 @@ internal sealed class MainForm : Form
                 "version exists (the version number only); an administrator's DisableUpdateChecks policy turns that off. Nothing else leaves " +
                 "this computer: GpoLedger talks only to the domain controllers of the domains you add, and your policy settings, backups, " +
                 "history and reports stay on this computer.\r\n\r\n" +
-                "Privacy: https://www.vendor.example/privacy\r\n" +
+                "Privacy: " + AppLicense.PrivacyUrl + "\r\n" +
                 "Support: https://helpdesk.vendor.example/support\r\n\r\n" +
                 "(c) Vendor Software, LLC",
         };
@@ -478,7 +477,7 @@ internal sealed class MainForm : Form
         {
             var state = v is null ? (Paid ? "not captured yet" : "")
                 : v.Deleted ? "deleted in domain"
-                : v.Status == "Unreviewed" ? "CHANGED, not approved"
+                : v.Status == VersionStatus.Unreviewed ? "CHANGED, not approved"
                 : "approved";
             // The ledger's recorded modification time wins over the live one. Policies known only
             // to the ledger pass null for the live time.
@@ -491,7 +490,7 @@ internal sealed class MainForm : Form
                 name, state, last is { } l ? l.ToLocalTime().ToString("g") : "", v?.ChangedBy ?? "",
                 count, v?.SettingCount.ToString() ?? "",
             }) { Tag = id };
-            if (v is not null && v.Status == "Unreviewed")
+            if (v is not null && v.Status == VersionStatus.Unreviewed)
             {
                 item.ForeColor = Color.Firebrick;
             }
@@ -838,14 +837,14 @@ internal sealed class MainForm : Form
         foreach (var v in ((IEnumerable<VersionMeta>)_shownVersions).Reverse())
         {
             var status = v.Deleted ? "deleted"
-                : v.Status == "Approved" ? "approved" + (v.ApprovedBy.Length > 0 ? " by " + v.ApprovedBy : "")
+                : v.Status == VersionStatus.Approved ? "approved" + (v.ApprovedBy.Length > 0 ? " by " + v.ApprovedBy : "")
                 : "NOT APPROVED";
             var item = new ListViewItem(new[]
             {
                 v.CapturedUtc.ToLocalTime().ToString("g"), v.Reason,
                 v.ChangedBy.Length > 0 ? v.ChangedBy : "unknown", status, v.Note,
             }) { Tag = v };
-            if (v.Status == "Unreviewed")
+            if (v.Status == VersionStatus.Unreviewed)
             {
                 item.ForeColor = Color.Firebrick;
             }
@@ -956,7 +955,7 @@ internal sealed class MainForm : Form
         {
             return;
         }
-        if (v.Status == "Approved")
+        if (v.Status == VersionStatus.Approved)
         {
             SetStatus("That version is already approved.");
             return;
@@ -1100,15 +1099,15 @@ internal sealed class MainForm : Form
         }
         // First-capture entries are left out of the view so the initial baseline of every policy
         // does not fill the log.
-        foreach (var v in _app.Store.Recent(domain.Domain, PeriodStartUtc()).Where(v => v.Reason != "First capture"))
+        foreach (var v in _app.Store.Recent(domain.Domain, PeriodStartUtc()).Where(v => v.Reason != VersionReason.First))
         {
             var item = new ListViewItem(new[]
             {
                 v.CapturedUtc.ToLocalTime().ToString("g"), v.GpoName, v.Reason,
                 v.ChangedBy.Length > 0 ? v.ChangedBy : "unknown",
-                v.Status == "Approved" ? "approved" + (v.ApprovedBy.Length > 0 ? " by " + v.ApprovedBy : "") : "NOT APPROVED",
+                v.Status == VersionStatus.Approved ? "approved" + (v.ApprovedBy.Length > 0 ? " by " + v.ApprovedBy : "") : "NOT APPROVED",
             }) { Tag = v };
-            if (v.Status == "Unreviewed")
+            if (v.Status == VersionStatus.Unreviewed)
             {
                 item.ForeColor = Color.Firebrick;
             }
