@@ -143,16 +143,16 @@ public sealed class LedgerEngine
             if (damaged.Count > 0 && approvedBy is null)
                 meta.Note = (meta.Note.Length > 0 ? meta.Note + " " : "")
                     + "Earlier saved version(s) of this policy are damaged and could not be read (" + string.Join(", ", damaged.Take(3)) + "); this one is NOT a first capture: check the history.";
-            meta.Reason = reason ?? (first ? "First capture" : "Changed");
+            meta.Reason = reason ?? (first ? VersionReason.First : VersionReason.Changed);
             // An explicit approver wins, then a first capture approves itself as "GpoLedger (first
             // capture)". Everything else stays Unreviewed.
             if (approvedBy is not null) Approve(meta, approvedBy);
-            else if (first) Approve(meta, nameof(GpoLedger) + " (first capture)");
+            else if (first) Approve(meta, "GpoLedger (first capture)");
             else
             {
                 // Someone is supposed to look at this before it is trusted. Find out who did the change; no answer
                 // ("nobody knows") still makes a capture.
-                meta.Status = "Unreviewed";
+                meta.Status = VersionStatus.Unreviewed;
                 // The author is only looked up when the domain gives a modified date; a null
                 // answer is stored as "".
                 if (gpo.ModifiedUtc is { } mod)
@@ -176,7 +176,7 @@ public sealed class LedgerEngine
     /// </summary>
     private void Approve(VersionMeta meta, string by)
     {
-        meta.Status = "Approved";
+        meta.Status = VersionStatus.Approved;
         meta.ApprovedBy = by;
         meta.ApprovedUtc = UtcNow();
     }
@@ -192,7 +192,7 @@ public sealed class LedgerEngine
             var meta = new VersionMeta
             {
                 VersionId = versionId, GpoId = last.GpoId, GpoName = last.GpoName, Domain = domain.Domain, CapturedUtc = UtcNow(),
-                ContentHash = last.ContentHash, SettingCount = last.SettingCount, Reason = "Deleted in the domain", Status = "Unreviewed", Deleted = true,
+                ContentHash = last.ContentHash, SettingCount = last.SettingCount, Reason = VersionReason.Deleted, Status = VersionStatus.Unreviewed, Deleted = true,
             };
             _store.Save(meta, _store.ReadReport(last));
             return new CaptureOutcome(last.GpoId, last.GpoName, CaptureKind.Deleted, versionId, null);

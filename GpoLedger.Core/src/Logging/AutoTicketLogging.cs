@@ -118,14 +118,14 @@ public static class AutoTicketLogging
 
     /// <summary>The running build's version (three components), for tickets' app_version — "0.0.0" outside an executing assembly.</summary>
     public static string CurrentVersion()
-        => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
+        => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
 
     /// <summary>The key embedded at build time, or null — the normal state for a developer build.</summary>
     public static string? EmbeddedKey()
     {
         // The first matching attribute wins. Its value is returned untrimmed and unchecked;
         // Normalize in ResolveKey does the validation.
-        foreach (var attribute in typeof(AutoTicketLogging).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>())
+        foreach (var attribute in typeof(AutoTicketLogging).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
             if (string.Equals(attribute.Key, KeyMetadataName, StringComparison.Ordinal))
                 return attribute.Value;
         return null;

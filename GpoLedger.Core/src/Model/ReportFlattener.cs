@@ -143,9 +143,9 @@ public static class ReportFlattener
         }
         // No identity child: an identity-named attribute (e.g. name="...") keys the item.
         // Other attributes are payload and would collapse distinct items onto one path.
-        XAttribute? named2 = el.Attributes().FirstOrDefault(a => IdentityNames.Contains(a.Name.LocalName, StringComparer.OrdinalIgnoreCase));
+        XAttribute? namedAttribute = el.Attributes().FirstOrDefault(a => IdentityNames.Contains(a.Name.LocalName, StringComparer.OrdinalIgnoreCase));
         // Reached only when no identity child yielded non-blank text.
-        if (!string.IsNullOrWhiteSpace(named2?.Value)) return named2!.Value.Trim();
+        if (!string.IsNullOrWhiteSpace(namedAttribute?.Value)) return namedAttribute!.Value.Trim();
         return null;
     }
 

@@ -68,7 +68,7 @@ internal sealed class DomainsDialog : Form
         Controls.Add(layout);
         Controls.Add(buttons);
         Fill();
-        SOLMEVIO.Tools.WinFormsKit.ThemeManager.Attach(this);
+        ThemeManager.Attach(this);
 
         // Buttons appear in the order Btn is called.
         Button Btn(string text, Action act, DialogResult r = DialogResult.None)
