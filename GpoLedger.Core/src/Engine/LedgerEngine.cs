@@ -133,7 +133,7 @@ public sealed class LedgerEngine
             };
             // The backup goes into the new version's folder before anything is saved. If it
             // throws, no meta is written and the outcome is Failed.
-            meta.BackupId = await _source.BackupAsync(domain.Domain, domain.Server, gpo.Id, Path.Combine(_store.VersionDir(domain.Domain, gpo.Id, versionId), "backup"), ct).ConfigureAwait(false);
+            meta.BackupId = await _source.BackupAsync(domain.Domain, domain.Server, gpo.Id, _store.BackupFolder(meta), ct).ConfigureAwait(false);
             // The chain holds every policy that was ever seen; an earlier version may be there but damaged. If we then
             // capture the policy fresh we must say so, otherwise a recreated policy looks VERY reassuringly "First capture".
             var damaged = _store.DamagedVersions(domain.Domain, gpo.Id);
